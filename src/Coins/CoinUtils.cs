@@ -1,0 +1,57 @@
+using Newtonsoft.Json;
+using System;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
+
+namespace MyCoinServer.Coins
+{
+    class CoinUtils
+    {
+        public static int calculateNetworkID(String input)
+        {
+            string hash;
+            using (MD5 md5 = MD5.Create())
+            {
+                hash = BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(input)))
+                    .Replace("-", String.Empty);
+            }
+            hash = Regex.Replace(hash, @"[^0-9.]", "");
+            return Convert.ToInt32((decimal.Parse(hash) % int.MaxValue));
+        }
+
+        public static ConfigFile LoadConfig(){
+            try
+            {
+                System.IO.StreamReader file = new System.IO.StreamReader("ServerConfig.json");
+                string stringAPICoin = file.ReadToEnd();
+                file.Close();
+                ConfigFile coin = JsonConvert.DeserializeObject<ConfigFile>(stringAPICoin);
+                return coin;
+            }
+            catch
+            {
+                var myConfig = new ConfigFile();
+                SaveConfig(myConfig);
+                return myConfig;
+            }
+        }
+
+        public static bool SaveConfig(ConfigFile c)
+        {
+            try
+            {
+                System.IO.StreamWriter file = new System.IO.StreamWriter("ServerConfig.json");
+                string stringCoin = JsonConvert.SerializeObject(c);
+                file.Write(stringCoin);
+                file.Close();
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+    }
+}
