@@ -1,0 +1,7 @@
+namespace CoinPressP2P
+{
+    public class GethPeers
+    {
+        public string enode { get; set; }
+    }
+}
