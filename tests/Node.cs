@@ -1,0 +1,50 @@
+using MyCoinServer.Coins;
+using System;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+namespace MyCoinServer.Tests
+{
+    // Starts coins as Program.Main does, with the geth stand-in from stubs/geth/bin on PATH.
+    static class Node
+    {
+        static Node()
+        {
+            string stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/geth/bin"));
+            Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        }
+
+        public static Coin Start(string abbr)
+        {
+            File.Delete(abbr + ".json");
+            if (Directory.Exists(abbr + "-DedicatedServer"))
+                Directory.Delete(abbr + "-DedicatedServer", true);
+            var coin = new Coin
+            {
+                coinName = abbr,
+                coinAbbr = abbr,
+                portNumber = 3906,
+                coinNumber = CoinUtils.calculateNetworkID(abbr),
+                coinDiff = 400,
+                cacheSize = 128,
+                rpcPort = 3907
+            };
+            Assert.True(coin.StartEth(false).GetAwaiter().GetResult());
+            return coin;
+        }
+
+        // Asks the node until its answer holds the text, for calls that finish in the background.
+        public static bool Answers(Coin coin, string command, string text)
+        {
+            for (int i = 0; i < 40 && !coin.Talk(command).Contains(text); i++)
+                Thread.Sleep(500);
+            return coin.Talk(command).Contains(text);
+        }
+
+        public static string Enode(char digit)
+        {
+            return "enode://" + new string(digit, 128) + "@127.0.0.1:3906";
+        }
+    }
+}
