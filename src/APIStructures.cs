@@ -1,3 +1,4 @@
+using MyCoinServer.Coins;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -39,7 +40,7 @@ namespace MyCoinServer
         static APIClient()
         {            
             baseCoin = LoadFile();
-            client.BaseAddress = new Uri("https://api.example/api/coins/" + baseCoin.id);
+            client.BaseAddress = new Uri(CoinUtils.LoadConfig().APIAddress + baseCoin.id);
             client.DefaultRequestHeaders.Accept.Clear();
             client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
         }

@@ -7,5 +7,6 @@ namespace MyCoinServer
         public int CacheSize = 128;
         public string DataDirectory = "";
         public int Port = 3906;
+        public string APIAddress = "https://api.example/api/coins/";
     }
 }
