@@ -215,7 +215,7 @@ namespace MyCoinServer
 
             ethStopping = true;
             Console.WriteLine("Stopping " + coinName + " on port: " + portNumber);
-            await TalkAsync("exit\n");
+            cmd.StandardInput.WriteLine("exit");
             await Task.Delay(1000);
             try
             { cmd.Kill(); }

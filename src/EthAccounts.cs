@@ -11,7 +11,7 @@ namespace MyCoinServer
 
         public EthAccounts(string coinName)
         {
-            keystore = Variables.ETHPATH + coinName + "\\keystore";
+            keystore = Path.Combine(Variables.ETHPATH + coinName, "keystore");
         }
 
         public string[] ListAccounts()

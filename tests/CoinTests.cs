@@ -5,6 +5,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace MyCoinServer.Tests
@@ -39,6 +40,26 @@ namespace MyCoinServer.Tests
             P2PTests.Center.UpdatePeers(new GethPeerList { CoinAbbr = "REF", Peers = new List<GethPeers> { new GethPeers { enode = Node.Enode('b') } } });
             Coin coin = Node.Start("REF");
             Assert.True(Node.Answers(coin, "admin.peers", Node.Enode('b')));
+        }
+
+        [Fact]
+        public void StopEthEndsTheNodeAndTheCoinStartsAgain()
+        {
+            Coin coin = Node.Start("STP");
+            coin.StopEth();
+            for (int i = 0; i < 100 && coin.IsConnected; i++)
+                Thread.Sleep(100);
+            Assert.False(coin.IsConnected);
+            Assert.True(coin.StartEth(false).GetAwaiter().GetResult());
+            Assert.Equal("[]", coin.Talk("admin.peers"));
+        }
+
+        [Fact]
+        public void ListAccountsListsTheKeystoreFiles()
+        {
+            Directory.CreateDirectory(Path.Combine("ACC", "keystore"));
+            File.WriteAllText(Path.Combine("ACC", "keystore", "key1"), "{}");
+            Assert.Equal(new[] { Path.Combine("ACC", "keystore", "key1") }, new EthAccounts("ACC").ListAccounts());
         }
     }
 }
