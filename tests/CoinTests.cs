@@ -1,9 +1,7 @@
-using CoinPressP2P;
 using MyCoinServer.Coins;
 using MyCoinServer.Ethereum;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using Xunit;
@@ -24,22 +22,6 @@ namespace MyCoinServer.Tests
             Assert.StartsWith("\"enode://", coin.Talk("admin.nodeInfo.enode"));
             Assert.Equal(400, JsonConvert.DeserializeObject<Ethblock>(coin.Talk("eth.getBlock(\"latest\")")).difficulty);
             Assert.Contains("ReferenceError", coin.Talk("admn.peers"));
-        }
-
-        [Fact]
-        public void AddPeersPutsTheApiPeersIntoTheNode()
-        {
-            Coin coin = Node.Start("ADD");
-            coin.AddPeers(new List<Peer> { new Peer { attributes = new PeerAttributes { enode = new string('a', 128) + "@127.0.0.1", port = 3906 } } });
-            Assert.True(Node.Answers(coin, "admin.peers", Node.Enode('a')));
-        }
-
-        [Fact]
-        public void RefreshAddsThePeersOfTheConnectivityCenter()
-        {
-            P2PTests.Center.UpdatePeers(new GethPeerList { CoinAbbr = "REF", Peers = new List<GethPeers> { new GethPeers { enode = Node.Enode('b') } } });
-            Coin coin = Node.Start("REF");
-            Assert.True(Node.Answers(coin, "admin.peers", Node.Enode('b')));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using MyCoinServer.Coins;
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using Xunit;
 
@@ -9,7 +10,8 @@ namespace MyCoinServer.Tests
     // Starts coins as Program.Main does, with the geth stand-in from stubs/geth/bin on PATH.
     static class Node
     {
-        static Node()
+        [ModuleInitializer]
+        internal static void PutGethOnPath()
         {
             string stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/geth/bin"));
             Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
@@ -40,11 +42,6 @@ namespace MyCoinServer.Tests
             for (int i = 0; i < 40 && !coin.Talk(command).Contains(text); i++)
                 Thread.Sleep(500);
             return coin.Talk(command).Contains(text);
-        }
-
-        public static string Enode(char digit)
-        {
-            return "enode://" + new string(digit, 128) + "@127.0.0.1:3906";
         }
     }
 }

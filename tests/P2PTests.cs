@@ -9,12 +9,12 @@ namespace MyCoinServer.Tests
 {
     public class P2PTests
     {
-        // The connectivity center as Program.Main fires it up; Coin checks in on 3908.
-        public static readonly MyTcpListener Center = new MyTcpListener(3908, "127.0.0.1");
+        // A connectivity center of its own, beside the one that Program.Main fires up on 3908.
+        static readonly MyTcpListener Center = new MyTcpListener(3918, "127.0.0.1");
 
         static GethPeerList CheckIn(string abbr, string id, int port)
         {
-            return new MyTCPClient().Connect(new GethPeerList { CoinName = "P2P", CoinAbbr = abbr, Peers = new List<GethPeers>(), Port = port, FromENode = id }, 3908);
+            return new MyTCPClient().Connect(new GethPeerList { CoinName = "P2P", CoinAbbr = abbr, Peers = new List<GethPeers>(), Port = port, FromENode = id }, 3918);
         }
 
         [Fact]
