@@ -57,7 +57,7 @@ namespace CoinPressP2P
                 nodePeers.TryGetValue(caller.CoinAbbr, out var known);
 
                 answer.Peers = (known ?? new List<GethPeers>()).Concat(remembered)
-                    .Where(p => !p.enode.StartsWith(self)).GroupBy(p => p.enode).Select(g => g.First()).ToList();
+                    .Where(p => !p.enode.StartsWith(self)).DistinctBy(p => p.enode).ToList();
 
                 string enode = self + ((IPEndPoint)client.Client.RemoteEndPoint).Address + ":" + caller.Port;
                 if (!remembered.Any(p => p.enode == enode))
