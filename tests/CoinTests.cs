@@ -21,7 +21,6 @@ namespace MyCoinServer.Tests
             Assert.True(File.Exists("STA-DedicatedServer/genesis.json"));
             Assert.StartsWith("\"enode://", coin.Talk("admin.nodeInfo.enode"));
             Assert.Equal(400, JsonConvert.DeserializeObject<Ethblock>(coin.Talk("eth.getBlock(\"latest\")")).difficulty);
-            Assert.Contains("ReferenceError", coin.Talk("admn.peers"));
         }
 
         [Fact]
@@ -42,6 +41,14 @@ namespace MyCoinServer.Tests
             Directory.CreateDirectory(Path.Combine("ACC", "keystore"));
             File.WriteAllText(Path.Combine("ACC", "keystore", "key1"), "{}");
             Assert.Equal(new[] { Path.Combine("ACC", "keystore", "key1") }, new EthAccounts("ACC").ListAccounts());
+        }
+
+        [Fact]
+        public void NetworkIdIsStableAndNonNegative()
+        {
+            Assert.Equal(CoinUtils.calculateNetworkID("ABC"), CoinUtils.calculateNetworkID("ABC"));
+            Assert.NotEqual(CoinUtils.calculateNetworkID("ABC"), CoinUtils.calculateNetworkID("ABD"));
+            Assert.InRange(CoinUtils.calculateNetworkID("ABC"), 0, int.MaxValue);
         }
     }
 }

@@ -1,5 +1,4 @@
 using CoinPressP2P;
-using MyCoinServer.Coins;
 using System.Collections.Generic;
 using Xunit;
 
@@ -38,14 +37,6 @@ namespace MyCoinServer.Tests
         public void ConnectReturnsNullWhenNoCenterAnswers()
         {
             Assert.Null(new MyTCPClient().Connect(new GethPeerList { CoinAbbr = "PTP" }, 3999));
-        }
-
-        [Fact]
-        public void NetworkIdIsStableAndNonNegative()
-        {
-            Assert.Equal(CoinUtils.calculateNetworkID("ABC"), CoinUtils.calculateNetworkID("ABC"));
-            Assert.NotEqual(CoinUtils.calculateNetworkID("ABC"), CoinUtils.calculateNetworkID("ABD"));
-            Assert.InRange(CoinUtils.calculateNetworkID("ABC"), 0, int.MaxValue);
         }
     }
 }

@@ -19,7 +19,7 @@ namespace MyCoinServer.Tests
                 Directory.Delete(folder, true);
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "response.json"), "{\"id\":\"1\",\"name\":\"Example Coin\",\"abbreviation\":\"EXC\",\"difficulty\":400,"
-                + "\"peers\":[{\"attributes\":{\"enode\":\"" + new string('c', 128) + "@127.0.0.1" + "\",\"port\":3906}}]}");
+                + "\"peers\":[{\"attributes\":{\"enode\":\"" + new string('c', 128) + "@127.0.0.1\",\"port\":3906}}]}");
             File.WriteAllText(Path.Combine(folder, "ServerConfig.json"), "{\"APIAddress\":\"http://127.0.0.1:3919/api/coins/\"}");
 
             var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "MyCoinServer.dll"))
@@ -36,9 +36,11 @@ namespace MyCoinServer.Tests
 
         static bool Prints(StringBuilder output, string text)
         {
-            for (int i = 0; i < 100 && !output.ToString().Contains(text); i++)
-                Thread.Sleep(200);
-            return output.ToString().Contains(text);
+            for (int i = 0; i < 100; i++, Thread.Sleep(200))
+                lock (output)
+                    if (output.ToString().Contains(text))
+                        return true;
+            return false;
         }
 
         [Fact]
