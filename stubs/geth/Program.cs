@@ -21,9 +21,10 @@ namespace GethStandIn
             {
                 try
                 {
-                    JObject.Parse(File.ReadAllText(Flag(args, "init")));
+                    string genesisText = File.ReadAllText(Flag(args, "init"));
+                    JObject.Parse(genesisText);
                     Directory.CreateDirectory(dataDirectory);
-                    File.Copy(Flag(args, "init"), genesisFile, true);
+                    File.WriteAllText(genesisFile, genesisText);
                     Console.WriteLine("Successfully wrote genesis state");
                     return 0;
                 }
