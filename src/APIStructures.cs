@@ -26,7 +26,7 @@ namespace MyCoinServer
             {
                 response = await client.GetAsync(path, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
             }
-            catch(Exception e) { };
+            catch(Exception e) { return baseCoin; };
 
             if (response.IsSuccessStatusCode)
             {
@@ -40,7 +40,7 @@ namespace MyCoinServer
         static APIClient()
         {            
             baseCoin = LoadFile();
-            client.BaseAddress = new Uri(CoinUtils.LoadConfig().APIAddress + baseCoin.id);
+            client.BaseAddress = new Uri(CoinUtils.LoadConfig().APIAddress + baseCoin?.id);
             client.DefaultRequestHeaders.Accept.Clear();
             client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
         }
@@ -122,7 +122,7 @@ namespace MyCoinServer
 
     public class PeerAttributes
     {
-        [JsonProperty("attributes")]
+        [JsonProperty("id")]
         public string id { get; set; }
         public string enode { get; set; }
         public int port { get; set; }
@@ -133,7 +133,7 @@ namespace MyCoinServer
 
     public class Peer
     {
-        [JsonProperty("peers")]
+        [JsonProperty("type")]
         public string type { get; set; }
         public PeerAttributes attributes { get; set; }
     }

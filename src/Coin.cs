@@ -18,6 +18,7 @@ namespace MyCoinServer
         Process cmd = new Process();
         Random rnd = new Random();
         private string output;
+        private readonly object talkLock = new object();
 
         public bool Is_Talking, IsConnected, ethStopping, writeToDB;
 
@@ -98,7 +99,7 @@ namespace MyCoinServer
                     return;
                 await GetLastBlock();
 
-                if (NodeID.Contains("enode") == false)
+                if (string.IsNullOrEmpty(NodeID))
                 {
                     UpdateNodeInfo();
                     writeToDB = true;
@@ -119,9 +120,10 @@ namespace MyCoinServer
         public string GetDesktopArgs(bool isDesktop = true){
             
             if(isDesktop)
-                return " --rpc --rpcaddr \"0.0.0.0\" --rpcapi \"db, eth, net, web3, miner, personal\" --rpccorsdomain \"*\" ";
+                return " --rpc --rpcaddr \"127.0.0.1\" --rpcapi \"db, eth, net, web3, miner, personal\" ";
             else{
-                dataDirectory = coinAbbr + "-DedicatedServer";
+                if (string.IsNullOrEmpty(dataDirectory))
+                    dataDirectory = coinAbbr + "-DedicatedServer";
                 return $" --rpcport {rpcPort} ";
             }
         }
@@ -163,15 +165,14 @@ namespace MyCoinServer
                 {
                     if (e.Data != null)
                     {
-
-                        e.Data.Replace("Geth", coinAbbr);
-                        if (e.Data.Contains("Welcome to"))
+                        string data = e.Data.Replace("Geth", coinAbbr);
+                        if (data.Contains("Welcome to"))
                         {
                             IsConnected = true;
                             Console.WriteLine("Successfully connected to Ethereum");
                         }
-                        if (!e.Data.Contains(">"))
-                            output = output + e.Data.ToString();
+                        if (!data.Contains(">"))
+                            output = output + data;
                     }
                 });
 
@@ -230,9 +231,8 @@ namespace MyCoinServer
 
         public string Talk(string Command)
         {
-            while (Is_Talking || !IsConnected)
+            while (!StartTalking())
                 Thread.Sleep(100);
-            Is_Talking = true;
             output = "";
             cmd.StandardInput.WriteLine(Command);
             while (output.Replace("\"", "").Length < 2) // No Result comes back as ""
@@ -241,11 +241,22 @@ namespace MyCoinServer
             return output;
         }
 
+        // Takes the node for one command, in one step, so that no two commands run at once.
+        private bool StartTalking()
+        {
+            lock (talkLock)
+            {
+                if (Is_Talking || !IsConnected)
+                    return false;
+                Is_Talking = true;
+                return true;
+            }
+        }
+
         public async Task<string> TalkAsync(string Command)
         {
-            while (Is_Talking || !IsConnected)
+            while (!StartTalking())
                 await Task.Delay(100);
-            Is_Talking = true;
             output = "";
             try { cmd.StandardInput.WriteLine(Command); }
             catch { Console.WriteLine("Can't write to STIN"); }

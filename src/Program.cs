@@ -73,8 +73,12 @@ namespace MyCoinServer
             {
                 Console.Write(">");
                 var cmd = Console.ReadLine();
+                if (cmd == null)
+                    System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite); // No console (input closed): serve on.
                 if (cmd == "exit")
                     break;
+                if (cmd.Trim() == "")
+                    continue; // The node gives no answer to an empty line.
                 Console.WriteLine(myCoin.Talk(cmd));
             }
 

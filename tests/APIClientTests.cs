@@ -1,4 +1,5 @@
 using MyCoinServer.Coins;
+using Newtonsoft.Json;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -30,6 +31,22 @@ namespace MyCoinServer.Tests
         }
 
         [Fact]
+        public void APIClientStartsWithNoCachedCoin()
+        {
+            File.Move("response.json", "response.saved", true);
+            try
+            {
+                typeof(APIClient).TypeInitializer.Invoke(null, null);
+                Assert.Null(APIClient.baseCoin);
+            }
+            finally
+            {
+                File.Move("response.saved", "response.json", true);
+                typeof(APIClient).TypeInitializer.Invoke(null, null);
+            }
+        }
+
+        [Fact]
         public void LoadConfigWritesTheDefaultsWhenMissingAndReadsTheFile()
         {
             string shipped = File.ReadAllText("ServerConfig.json");
@@ -41,6 +58,10 @@ namespace MyCoinServer.Tests
 
                 File.WriteAllText("ServerConfig.json", "{\"Port\":4000}");
                 Assert.Equal(4000, CoinUtils.LoadConfig().Port);
+
+                File.WriteAllText("ServerConfig.json", "{\"Port\":4000,");
+                Assert.ThrowsAny<JsonException>(() => CoinUtils.LoadConfig());
+                Assert.Equal("{\"Port\":4000,", File.ReadAllText("ServerConfig.json"));
             }
             finally
             {

@@ -21,6 +21,10 @@ namespace MyCoinServer.Tests
             Assert.True(File.Exists("STA-DedicatedServer/genesis.json"));
             Assert.StartsWith("\"enode://", coin.Talk("admin.nodeInfo.enode"));
             Assert.Equal(400, JsonConvert.DeserializeObject<Ethblock>(coin.Talk("eth.getBlock(\"latest\")")).difficulty);
+
+            Coin desktop = Node.Start("DSK", true);
+            Assert.True(File.Exists("DSK/genesis.json"));
+            Assert.Contains("--rpcaddr \"127.0.0.1\"", desktop.GetDesktopArgs());
         }
 
         [Fact]
@@ -49,6 +53,7 @@ namespace MyCoinServer.Tests
             Assert.Equal(CoinUtils.calculateNetworkID("ABC"), CoinUtils.calculateNetworkID("ABC"));
             Assert.NotEqual(CoinUtils.calculateNetworkID("ABC"), CoinUtils.calculateNetworkID("ABD"));
             Assert.InRange(CoinUtils.calculateNetworkID("ABC"), 0, int.MaxValue);
+            Assert.InRange(CoinUtils.calculateNetworkID("AARC"), 0, int.MaxValue);
         }
     }
 }

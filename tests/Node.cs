@@ -17,11 +17,12 @@ namespace MyCoinServer.Tests
             Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         }
 
-        public static Coin Start(string abbr)
+        public static Coin Start(string abbr, bool isDesktop = false)
         {
             File.Delete(abbr + ".json");
-            if (Directory.Exists(abbr + "-DedicatedServer"))
-                Directory.Delete(abbr + "-DedicatedServer", true);
+            string dataDirectory = isDesktop ? abbr : abbr + "-DedicatedServer";
+            if (Directory.Exists(dataDirectory))
+                Directory.Delete(dataDirectory, true);
             var coin = new Coin
             {
                 coinName = abbr,
@@ -32,7 +33,7 @@ namespace MyCoinServer.Tests
                 cacheSize = 128,
                 rpcPort = 3907
             };
-            Assert.True(coin.StartEth(false).GetAwaiter().GetResult());
+            Assert.True(coin.StartEth(isDesktop).GetAwaiter().GetResult());
             return coin;
         }
 

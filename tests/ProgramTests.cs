@@ -51,6 +51,7 @@ namespace MyCoinServer.Tests
             try
             {
                 Assert.True(Prints(output, "Successfully connected"));
+                program.StandardInput.WriteLine();
                 program.StandardInput.WriteLine("admin.peers");
                 Assert.True(Prints(output, Peer));
                 program.StandardInput.WriteLine("admn.peers");

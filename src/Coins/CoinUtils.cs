@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using System;
 using System.Net.Http;
+using System.Numerics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -18,7 +19,7 @@ namespace MyCoinServer.Coins
                     .Replace("-", String.Empty);
             }
             hash = Regex.Replace(hash, @"[^0-9.]", "");
-            return Convert.ToInt32((decimal.Parse(hash) % int.MaxValue));
+            return (int)(BigInteger.Parse(hash) % int.MaxValue);
         }
 
         public static ConfigFile LoadConfig(){
@@ -27,10 +28,10 @@ namespace MyCoinServer.Coins
                 System.IO.StreamReader file = new System.IO.StreamReader("ServerConfig.json");
                 string stringAPICoin = file.ReadToEnd();
                 file.Close();
-                ConfigFile coin = JsonConvert.DeserializeObject<ConfigFile>(stringAPICoin);
+                ConfigFile coin = JsonConvert.DeserializeObject<ConfigFile>(stringAPICoin) ?? new ConfigFile();
                 return coin;
             }
-            catch
+            catch (System.IO.FileNotFoundException)
             {
                 var myConfig = new ConfigFile();
                 SaveConfig(myConfig);
