@@ -61,16 +61,16 @@ namespace MyCoinServer
             var tmpNodeID = UpdateNodeInfo().Split('@');
             var myEth = new GethPeerList { CoinName = coinName, CoinAbbr = coinAbbr, Peers = res, Port = portNumber, FromENode = tmpNodeID[0]};
 
-            var temp = tcpclient.Connect(myEth, 3908);
-            if(temp == null){
-                return temp;
+            var received = tcpclient.Connect(myEth, 3908);
+            if(received == null){
+                return received;
             }
             // Add those peers to us.
-            foreach(var xx in temp.Peers){
-                Talk("admin.addPeer(" + JsonConvert.ToString(xx.enode) + ")");
+            foreach(var peer in received.Peers){
+                Talk("admin.addPeer(" + JsonConvert.ToString(peer.enode) + ")");
             }
             
-            return temp;
+            return received;
         }
 
         public PostPeers apiPeer()
