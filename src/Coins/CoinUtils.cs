@@ -26,10 +26,10 @@ namespace MyCoinServer.Coins
             try
             {
                 System.IO.StreamReader file = new System.IO.StreamReader("ServerConfig.json");
-                string stringAPICoin = file.ReadToEnd();
+                string stringConfig = file.ReadToEnd();
                 file.Close();
-                ConfigFile coin = JsonConvert.DeserializeObject<ConfigFile>(stringAPICoin) ?? new ConfigFile();
-                return coin;
+                ConfigFile config = JsonConvert.DeserializeObject<ConfigFile>(stringConfig) ?? new ConfigFile();
+                return config;
             }
             catch (System.IO.FileNotFoundException)
             {
@@ -44,8 +44,8 @@ namespace MyCoinServer.Coins
             try
             {
                 System.IO.StreamWriter file = new System.IO.StreamWriter("ServerConfig.json");
-                string stringCoin = JsonConvert.SerializeObject(c);
-                file.Write(stringCoin);
+                string stringConfig = JsonConvert.SerializeObject(c);
+                file.Write(stringConfig);
                 file.Close();
                 return true;
             }
