@@ -21,7 +21,7 @@ namespace MyCoinServer
 
         public static async Task<APICoin> GetCoinAsync(string path)
         {
-            HttpResponseMessage response = new HttpResponseMessage();
+            HttpResponseMessage response;
             try
             {
                 response = await client.GetAsync(path, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);

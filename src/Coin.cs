@@ -111,7 +111,7 @@ namespace MyCoinServer
 
         public String UpdateNodeInfo()
         {
-            NodeID = Talk("admin.nodeInfo.enode\n").ToString().Replace("[::]", hostName);
+            NodeID = Talk("admin.nodeInfo.enode\n").Replace("[::]", hostName);
             NodeID = NodeID.Replace("\"", "");
             NodeID = NodeID.Replace("enode://", "");
             return NodeID.Split(':')[0] ?? "";
@@ -272,7 +272,7 @@ namespace MyCoinServer
             {
                 var res = await TalkAsync("eth.getBlock(\"latest\")\n");
                 var block = JsonConvert.DeserializeObject<Ethblock>(res);
-                this.blockTimeStamp = (decimal)block.timestamp;
+                this.blockTimeStamp = block.timestamp;
                 return block;
             }
             catch { return null; }
@@ -300,7 +300,7 @@ namespace MyCoinServer
 
 
             GENESIS_JSON = GENESIS_JSON.Replace("PREALLOC", alloc.ToString("F0"));
-            var desktop = GetDesktopArgs(false);
+            GetDesktopArgs(false);
 
             // Determine if we should write the file.
             if (bSave == false || bInitialize == false)

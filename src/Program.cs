@@ -45,8 +45,6 @@ namespace MyCoinServer
             ConfigFile config;
             CoinPressP2P.MyTcpListener p2pServer;
 
-            APIClient apiClient = new APIClient();
-
             api = APIClient.RunAsync().GetAwaiter().GetResult(); //Get our API Coin data. from the server.
             config = CoinUtils.LoadConfig(); // Load our server config.
             p2pServer = new CoinPressP2P.MyTcpListener(3908, "127.0.0.1"); //This fires up our Connectivity center...
