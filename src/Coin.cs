@@ -335,7 +335,7 @@ namespace MyCoinServer
             UpdateCoin();
         }
 
-        private void StartRefreshTimer(int interval = 5000)
+        private void StartRefreshTimer(int interval = REFRESH_TIMER)
         {
             System.Timers.Timer refreshTimer = new System.Timers.Timer();
             refreshTimer.Elapsed += new ElapsedEventHandler(OnRefresh);
