@@ -285,10 +285,10 @@ namespace MyCoinServer
 
         public bool InitializeCoin()
         {
-            bool bSave, bInitialize;
+            bool genesisSaved, chainInitialized;
 
-            bSave = System.IO.File.Exists(Variables.ETHPATH + coinAbbr + ".json");
-            bInitialize = System.IO.Directory.Exists(dataDirectory);
+            genesisSaved = System.IO.File.Exists(Variables.ETHPATH + coinAbbr + ".json");
+            chainInitialized = System.IO.Directory.Exists(dataDirectory);
 
             string GENESIS_JSON = Variables.GENESIS_JSON;
             GENESIS_JSON = GENESIS_JSON.Replace("CHAIN_ID", coinNumber.ToString())
@@ -303,7 +303,7 @@ namespace MyCoinServer
             GetDesktopArgs(false);
 
             // Determine if we should write the file.
-            if (bSave == false || bInitialize == false)
+            if (genesisSaved == false || chainInitialized == false)
             {
                 Console.WriteLine("Generating new chain on disk");
                 System.IO.File.WriteAllText(Variables.ETHPATH + coinAbbr + ".json", GENESIS_JSON);
