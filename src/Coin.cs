@@ -300,7 +300,6 @@ namespace MyCoinServer
 
 
             GENESIS_JSON = GENESIS_JSON.Replace("PREALLOC", alloc.ToString("F0"));
-            GetDesktopArgs(false);
 
             // Determine if we should write the file.
             if (genesisSaved == false || chainInitialized == false)
